@@ -99,6 +99,7 @@ public static class Program
         host.Run(fill => Console.WriteLine("progress: {0:0.00}", fill));
         Console.WriteLine("version: " + host.Launcher.CtrlVersion.text);
         Console.WriteLine("message: " + host.ShownMessages);
+        Console.WriteLine("button: " + (host.Launcher.CtrlDeleteBtn.activeSelf ? "shown and clicked" : "hidden"));
         Console.WriteLine("level: " + Application.loadedLevelName);
         return 0;
     }

@@ -59,7 +59,9 @@ namespace UnityEngine
         {
             var names = name.Split(new[] { '/' }, 2);
             var root = SceneRoots.Find(go => go.name == names[0]);
-            var found = root && names.Length > 1 ? root.transform.Find(names[1]) : root ? root.transform : null;
+            if (!root || names.Length == 1)
+                return root;
+            var found = root.transform.Find(names[1]);
             return found ? found.gameObject : null;
         }
     }

@@ -131,9 +131,10 @@ public class LauncherTests : IDisposable
         first.Call("Awake");
         var second = new LauncherHost(mDataPath);
         second.Run(mFills.Add);
+        var instance = Launcher.Instance;
         first.Call("OnDestroy");
 
-        Assert.True(first.Launcher.enabled);
+        Assert.Same(first.Launcher, instance);
         Assert.False(second.Launcher.enabled);
         Assert.Empty(mFills);
         Assert.Equal("Launcher", Application.loadedLevelName);
