@@ -261,12 +261,12 @@ public class Launcher : MonoBehaviour
 
     private static void LoadBaseABRevision()
     {
-        TextAsset txtAbLogin = Resources.Load<TextAsset>("assetbundle");
-        if(txtAbLogin)
+        TextAsset txtAssetBundle = Resources.Load<TextAsset>("assetbundle");
+        if(txtAssetBundle)
         {
             // This takes the number at the very end of the text, after at least one whitespace
             // character.
-            var m = Regex.Match(txtAbLogin.text.ToString(), @".+\s+(\d+)$");
+            var m = Regex.Match(txtAssetBundle.text, @".+\s+(\d+)$");
             if(m.Success)
             {
                 BaseABRevision = int.Parse(m.Groups[1].Value);
