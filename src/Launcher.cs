@@ -348,10 +348,10 @@ public class Launcher : MonoBehaviour
             var sumSize = 0L;
             for (var i = 0; i < SumCount; ++i)
             {
-                var init = cls.list[i];
+                var entry = cls.list[i];
                 string md5, path;
-                if (!JSONHelper.TryGetField(init, "MD5", out md5) || !JSONHelper.TryGetField(init, "NativePath", out path))
-                    throw new Exception("列表格式错误！" + init.ToString());
+                if (!JSONHelper.TryGetField(entry, "MD5", out md5) || !JSONHelper.TryGetField(entry, "NativePath", out path))
+                    throw new Exception("列表格式错误！" + entry.ToString());
 
                 // Entries with an empty NativePath are skipped in both passes.
                 if (string.IsNullOrEmpty(path))
